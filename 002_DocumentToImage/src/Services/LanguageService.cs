@@ -550,11 +550,11 @@ namespace DocumentToImage.Services
         // 试用提醒
         public string TrialTitle => IsChinese ? "提示" : "Notice";
         /// <summary>
-        /// The trial numbers are read from FileConverterService constants each time. Changing a
+        /// The trial numbers are read from LicenseGate constants each time. Changing a
         /// limit there updates every trial message without editing these strings. For example,
         /// limits of 5 pages and 3 files would read "max 5 pages per file · max 3 files per batch".
         /// </summary>
-        public string TrialNotice => IsChinese ? $"试用版限制：每个文件最多 {FileConverterService.TrialMaxPages} 页 · 单次最多 {FileConverterService.TrialMaxFiles} 个文件 · 不支持按目录导入" : $"Trial limits: max {FileConverterService.TrialMaxPages} pages per file · max {FileConverterService.TrialMaxFiles} files per batch · folder import disabled";
+        public string TrialNotice => IsChinese ? $"试用版限制：每个文件最多 {LicenseGate.TrialMaxPagesPerFile} 页 · 单次最多 {LicenseGate.TrialMaxFilesPerBatch} 个文件 · 不支持按目录导入" : $"Trial limits: max {LicenseGate.TrialMaxPagesPerFile} pages per file · max {LicenseGate.TrialMaxFilesPerBatch} files per batch · folder import disabled";
         public string ActivateNow => IsChinese ? "立即激活" : "Activate now";
 
         /// <summary>
@@ -562,14 +562,14 @@ namespace DocumentToImage.Services
         /// question expects a yes/no dialog.
         /// </summary>
         public string TrialDirectoryImportBlocked => IsChinese
-            ? $"按目录导入是正式版功能，试用版无法使用。\n\n试用版限制：每个文件最多 {FileConverterService.TrialMaxPages} 页，单次最多 {FileConverterService.TrialMaxFiles} 个文件。\n\n是否现在激活？"
-            : $"Folder import is a full-version feature and is unavailable in the trial.\n\nTrial limits: max {FileConverterService.TrialMaxPages} pages per file, max {FileConverterService.TrialMaxFiles} files per batch.\n\nActivate now?";
+            ? $"按目录导入是正式版功能，试用版无法使用。\n\n试用版限制：每个文件最多 {LicenseGate.TrialMaxPagesPerFile} 页，单次最多 {LicenseGate.TrialMaxFilesPerBatch} 个文件。\n\n是否现在激活？"
+            : $"Folder import is a full-version feature and is unavailable in the trial.\n\nTrial limits: max {LicenseGate.TrialMaxPagesPerFile} pages per file, max {LicenseGate.TrialMaxFilesPerBatch} files per batch.\n\nActivate now?";
 
-        public string TrialFileLimitReached => IsChinese ? $"试用版单次最多添加 {FileConverterService.TrialMaxFiles} 个文件，超出部分已自动忽略。激活后可批量处理任意数量文件。" : $"The trial version allows up to {FileConverterService.TrialMaxFiles} files per batch; the rest were skipped. Activate to process unlimited files.";
+        public string TrialFileLimitReached => IsChinese ? $"试用版单次最多添加 {LicenseGate.TrialMaxFilesPerBatch} 个文件，超出部分已自动忽略。激活后可批量处理任意数量文件。" : $"The trial version allows up to {LicenseGate.TrialMaxFilesPerBatch} files per batch; the rest were skipped. Activate to process unlimited files.";
 
-        public string TrialPageLimitApplied => IsChinese ? $"试用版每个文件最多导出 {FileConverterService.TrialMaxPages} 页，已自动按此上限处理。激活后可按需导出全部页面。" : $"The trial version exports at most {FileConverterService.TrialMaxPages} pages per file. Activate to export all pages.";
+        public string TrialPageLimitApplied => IsChinese ? $"试用版每个文件最多导出 {LicenseGate.TrialMaxPagesPerFile} 页，已自动按此上限处理。激活后可按需导出全部页面。" : $"The trial version exports at most {LicenseGate.TrialMaxPagesPerFile} pages per file. Activate to export all pages.";
 
-        public string TrialPageHint => IsChinese ? $"试用版最多 {FileConverterService.TrialMaxPages} 页，超出部分将自动限制" : $"Trial: max {FileConverterService.TrialMaxPages} pages, excess will be capped";
+        public string TrialPageHint => IsChinese ? $"试用版最多 {LicenseGate.TrialMaxPagesPerFile} 页，超出部分将自动限制" : $"Trial: max {LicenseGate.TrialMaxPagesPerFile} pages, excess will be capped";
         public string WatermarkSection => IsChinese ? "水印" : "Watermark";
         public string WatermarkEnable => IsChinese ? "添加水印" : "Add watermark";
         public string WatermarkSettings => IsChinese ? "设置" : "Settings";

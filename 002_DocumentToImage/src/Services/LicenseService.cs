@@ -27,6 +27,10 @@ public sealed class LicenseService
     private static readonly bool EnforceMachineBinding = false;
     private const string MachineCodeSalt = "Page2Image.MachineCode.v2";
 
+    /// <summary>当前最终用户许可协议的版本与更新日期；版本变了，启动时要求重新同意。</summary>
+    public const string CurrentEulaVersion = "1.0";
+    public const string CurrentEulaDate = "2026-01-01";
+
     /// <summary>激活码验签用的内置公钥。</summary>
     private static ECDsa? _publicKey;
 

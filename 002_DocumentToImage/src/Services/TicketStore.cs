@@ -263,7 +263,7 @@ public sealed record UpdateInfo(string LatestVersion, string Notes, string Downl
 /// <summary>检查更新结果。</summary>
 public sealed record UpdateCheckResult(UpdateStatus Status, UpdateInfo? Info)
 {
-    public static UpdateCheckResult Available(UpdateInfo info) => new(UpdateStatus.Available, info);
+    public static UpdateCheckResult Available(UpdateInfo info) => new(UpdateStatus.UpdateAvailable, info);
     public static UpdateCheckResult UpToDate() => new(UpdateStatus.UpToDate, null);
     public static UpdateCheckResult Failed() => new(UpdateStatus.Failed, null);
 }
