@@ -20,7 +20,7 @@ namespace DocumentToImage.Services
         /// "doc_page_001_1.png". Existing files are never overwritten, but another writer could
         /// still claim the name between this check and the save.
         /// </summary>
-        private string GetUniqueFilePath(string directory, string fileName)
+        internal static string GetUniqueFilePath(string directory, string fileName)
         {
             string filePath = Path.Combine(directory, fileName);
 
