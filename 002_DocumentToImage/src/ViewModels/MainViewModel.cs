@@ -1321,6 +1321,11 @@ namespace DocumentToImage.ViewModels
             ConfigService.Instance.Save();
         }
 
+        // DPI、格式、页数改动即落盘（与其它设置一致；载入阶段不写回）
+        partial void OnSelectedDpiChanged(int value) { if (!_isLoadingConfig) SaveConfig(); }
+        partial void OnSelectedFormatChanged(string value) { if (!_isLoadingConfig) SaveConfig(); }
+        partial void OnMaxPagesChanged(int value) { if (!_isLoadingConfig) SaveConfig(); }
+
         [ObservableProperty]
         private ImageSource? _watermarkPreview;
 
