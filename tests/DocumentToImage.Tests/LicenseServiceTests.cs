@@ -1,3 +1,4 @@
+using DocumentToImage.Models;
 using DocumentToImage.Services;
 using Xunit;
 
@@ -35,5 +36,28 @@ public class LicenseServiceTests
         Assert.Equal(outcome, LicenseService.Instance.LastSyncOutcome);
         Assert.False(LicenseService.Instance.IsLicensed);
         Assert.False(File.Exists(KeyFile));
+    }
+
+    [Fact]
+    public void Trial_gate_caps_pages_and_hands_the_converter_a_copy_of_the_options()
+    {
+        Assert.Equal(5, LicenseGate.ClampPages(0));
+        Assert.Equal(3, LicenseGate.ClampPages(3));
+        Assert.Equal(5, LicenseGate.ClampPages(12));
+
+        var watermark = new WatermarkOptions { Enabled = false };
+        var stitch = new StitchOptions { Enabled = true };
+        var options = new ConversionOptions { OutputPath = "out", MaxPages = 50, AddWatermark = true, Watermark = watermark, Stitch = stitch };
+        var gated = LicenseGate.Apply(options);
+
+        Assert.Equal(5, gated.MaxPages);
+        Assert.False(gated.AddWatermark);
+        Assert.NotSame(watermark, gated.Watermark);
+        Assert.NotSame(stitch, gated.Stitch);
+        Assert.True(gated.Stitch!.Enabled);
+        Assert.Equal(50, options.MaxPages);
+
+        watermark.Enabled = true;
+        Assert.True(LicenseGate.Apply(options).AddWatermark);
     }
 }
