@@ -27,8 +27,9 @@ public sealed class ConfigService
     {
         try
         {
-            if (File.Exists(ConfigPath))
-                return JsonSerializer.Deserialize<AppConfig>(File.ReadAllText(ConfigPath), Json) ?? new AppConfig();
+            var json = SecureLocalStore.Read(ConfigPath);
+            if (json is not null)
+                return JsonSerializer.Deserialize<AppConfig>(json, Json) ?? new AppConfig();
         }
         catch (Exception ex)
         {
@@ -37,17 +38,8 @@ public sealed class ConfigService
         return new AppConfig();
     }
 
-    public void Save()
-    {
-        try
-        {
-            File.WriteAllText(ConfigPath, JsonSerializer.Serialize(Config, Json));
-        }
-        catch (Exception ex)
-        {
-            DebugLog.Write("[配置] 保存 config.json 失败: " + ex.Message);
-        }
-    }
+    /// <summary>写入 config.json（经 SecureLocalStore：先写临时文件再替换，失败记日志）。</summary>
+    public void Save() => SecureLocalStore.Write(ConfigPath, JsonSerializer.Serialize(Config, Json));
 
     /// <summary>上次保存的窗口位置；从未保存过返回 null。</summary>
     public (double Left, double Top, double Width, double Height, bool Maximized)? GetWindowPosition()
