@@ -298,7 +298,9 @@ public partial class MainWindow : Window
 
     private void OnPageCountPaste(object sender, DataObjectPastingEventArgs e)
     {
-        if (sender is ComboBox cb && cb.Name == "PageCountCombo")
+        // The handler sits on the window, so sender is the window; once the event leaves the combo
+        // box's template, its Source is the combo box.
+        if (e.Source is ComboBox cb && cb.Name == "PageCountCombo")
         {
             if (e.DataObject.GetDataPresent(typeof(string)))
             {

@@ -51,11 +51,10 @@ public sealed class ConversionService : IConversionService
                 case DocumentType.Word:
                     if (!IsInstalled(WordProgIds)) return Fail(lang.ErrorNoWord);
                     LogMessage?.Invoke(this, lang.LogConverting + fileName);
-                    images = OfficeStaRunner.Run(() =>
-                    {
-                        using var word = new WordConverter(options);
-                        return word.Convert(filePath) ? word.GetGeneratedImages() : null;
-                    });
+                    // 只有 Word 的 COM 导出计入超时；导出的 PDF 在本线程渲染。超时则不释放：卡住的 COM 对象只归 STA 线程。
+                    var word = new WordConverter(options);
+                    images = OfficeStaRunner.Run(() => word.Convert(filePath)) ? word.GetGeneratedImages() : null;
+                    word.Dispose();
                     if (images is not { Count: > 0 }) return Fail(lang.WordConversionFailed + ": " + fileName);
                     success = lang.WordConvertedSuccess;
                     break;
@@ -91,11 +90,8 @@ public sealed class ConversionService : IConversionService
             return Fail(lang.ErrorConversionFailed + ": " + ex.Message);
         }
 
-        ConversionResult Fail(string message)
-        {
-            LogMessage?.Invoke(this, message);
-            return new ConversionResult(false, message);
-        }
+        // 失败信息只随结果返回，由 MainViewModel 记入日志一次。
+        ConversionResult Fail(string message) => new(false, message);
     }
 
     private static bool IsInstalled(string[] progIds) => progIds.Any(id => Type.GetTypeFromProgID(id) is not null);
