@@ -28,7 +28,7 @@ public static class PageStitcher
                 int first = s * perSheet;
                 int count = Math.Min(perSheet, pageImages.Count - first);
                 var path = PdfConverter.GetUniqueFilePath(options.OutputPath, $"{baseName}_stitch_{s + 1:D3}.{options.Format}");
-                DrawSheet(pageImages, first, count, Math.Min(cols, count), stitch, path, options.Format);
+                DrawSheet(pageImages, first, count, Math.Min(cols, count), stitch, path);
                 sheets.Add(path);
                 if (options.AddWatermark)
                 {
@@ -63,7 +63,7 @@ public static class PageStitcher
     };
 
     private static void DrawSheet(IReadOnlyList<string> pageImages, int first, int count, int cols,
-        StitchOptions stitch, string path, string format)
+        StitchOptions stitch, string path)
     {
         var pages = new List<Bitmap>(count);
         try
@@ -113,19 +113,8 @@ public static class PageStitcher
                 }
             }
 
-            switch (format.ToLowerInvariant())
-            {
-                case "jpg":
-                case "jpeg":
-                    sheet.Save(path, ImageFormat.Jpeg);
-                    break;
-                case "bmp":
-                    sheet.Save(path, ImageFormat.Bmp);
-                    break;
-                default:
-                    sheet.Save(path, ImageFormat.Png);
-                    break;
-            }
+            // 按扩展名（即输出格式）保存，与水印回写同一规则；不认识的格式存为 PNG
+            sheet.Save(path, WatermarkService.GetImageFormat(Path.GetExtension(path).ToLowerInvariant()) ?? ImageFormat.Png);
         }
         finally
         {

@@ -647,7 +647,7 @@ namespace DocumentToImage.Services
             return value < 0.05 ? 0.05 : (value > 1d ? 1d : value);
         }
 
-        private static ImageFormat? GetImageFormat(string extension)
+        internal static ImageFormat? GetImageFormat(string extension)
         {
             return extension switch
             {
