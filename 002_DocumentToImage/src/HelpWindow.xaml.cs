@@ -36,8 +36,10 @@ public partial class HelpWindow : Window, INotifyPropertyChanged
         InitializeComponent();
         WindowSizing.ClampToWorkArea(this);
         DataContext = this;
-        LanguageService.Instance.LanguageChanged += (_, _) =>
+        EventHandler onLanguageChanged = (_, _) =>
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(string.Empty));
+        LanguageService.Instance.LanguageChanged += onLanguageChanged;
+        Closed += (_, _) => LanguageService.Instance.LanguageChanged -= onLanguageChanged;
     }
 
     private void Close_Click(object sender, RoutedEventArgs e) => Close();

@@ -62,6 +62,7 @@ namespace DocumentToImage {
             DocumentToImage.Services.WindowSizing.ClampToWorkArea(this);
             DataContext = this;
             DocumentToImage.Services.LanguageService.Instance.LanguageChanged += OnLanguageChanged;
+            Closed += (_, _) => DocumentToImage.Services.LanguageService.Instance.LanguageChanged -= OnLanguageChanged;
         }
 
         private void OnLanguageChanged(object? sender, System.EventArgs e)
@@ -242,9 +243,9 @@ namespace DocumentToImage {
             var isChinese = currentCulture.Name.ToLowerInvariant().StartsWith("zh");
             
             var config = DocumentToImage.Services.ConfigService.Instance.Config;
-            if (string.IsNullOrEmpty(config.Language) || config.Language == "zh-CN" || config.Language == "en-US")
+            if (string.IsNullOrEmpty(config.Language))
             {
-                // 根据系统语言设置
+                // 未保存过语言：根据系统语言设置
                 DocumentToImage.Services.LanguageService.Instance.CurrentLanguage = isChinese ? "zh-CN" : "en-US";
             }
             else
@@ -286,10 +287,12 @@ namespace DocumentToImage {
             InitializeComponent();
             DocumentToImage.Services.WindowSizing.ClampToWorkArea(this);
             DataContext = this;
-            DocumentToImage.Services.LanguageService.Instance.LanguageChanged += (_, _) =>
+            System.EventHandler onLanguageChanged = (_, _) =>
             {
                 PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(string.Empty));
             };
+            DocumentToImage.Services.LanguageService.Instance.LanguageChanged += onLanguageChanged;
+            Closed += (_, _) => DocumentToImage.Services.LanguageService.Instance.LanguageChanged -= onLanguageChanged;
         }
 
         private void Accept_Click(object sender, System.Windows.RoutedEventArgs e)

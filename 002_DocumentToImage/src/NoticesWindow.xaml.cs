@@ -23,9 +23,12 @@ public partial class NoticesWindow : Window, INotifyPropertyChanged
         WindowSizing.ClampToWorkArea(this);
         DataContext = this;
         // An empty property name tells WPF that every property changed, so all the L* bindings
-        // re-read their localised text.
-        LanguageService.Instance.LanguageChanged += (_, _) =>
+        // re-read their localised text. The handler is removed on close, since the singleton
+        // outlives the window.
+        EventHandler onLanguageChanged = (_, _) =>
             PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(string.Empty));
+        LanguageService.Instance.LanguageChanged += onLanguageChanged;
+        Closed += (_, _) => LanguageService.Instance.LanguageChanged -= onLanguageChanged;
     }
 
     private void Close_Click(object sender, RoutedEventArgs e) => Close();

@@ -70,8 +70,8 @@ public static class PageStitcher
         {
             for (int i = 0; i < count; i++)
             {
-                // 读进内存再解码，不锁住逐页文件（拼完要删）
-                using var ms = new MemoryStream(File.ReadAllBytes(pageImages[first + i]));
+                // 读进内存再解码，不锁住逐页文件（拼完要删）；GDI+ 在 Bitmap 存活期间会读这个流，故不释放它
+                var ms = new MemoryStream(File.ReadAllBytes(pageImages[first + i]));
                 pages.Add(new Bitmap(ms));
             }
 

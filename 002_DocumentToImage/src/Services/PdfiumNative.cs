@@ -144,6 +144,7 @@ namespace DocumentToImage.Services
                 var bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb);
                 var bits = bitmap.LockBits(new Rectangle(0, 0, width, height),
                     ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
+                Bitmap? failed = null;
 
                 try
                 {
@@ -153,10 +154,8 @@ namespace DocumentToImage.Services
                     nint handle = FPDFBitmap_CreateEx(width, height, FPDFBitmap_BGRA, bits.Scan0, bits.Stride);
                     if (handle == 0)
                     {
-                        // The finally blocks further down also call UnlockBits on this path, so
-                        // bits end up unlocked twice here.
-                        bitmap.UnlockBits(bits);
-                        bitmap.Dispose();
+                        // The finally below unlocks the bits; the bitmap is disposed after that.
+                        failed = bitmap;
                         return null;
                     }
 
@@ -177,6 +176,7 @@ namespace DocumentToImage.Services
                 finally
                 {
                     bitmap.UnlockBits(bits);
+                    failed?.Dispose();
                 }
 
                 return bitmap;

@@ -107,9 +107,8 @@ public class PptConverter : IDisposable
                     && string.Equals(reader.NamespaceURI, mainNs, StringComparison.OrdinalIgnoreCase))
                 {
                     var typeface = reader.GetAttribute("typeface");
-                    // The duplicate check compares the untrimmed typeface while the trimmed one is
-                    // stored.
-                    if (!string.IsNullOrWhiteSpace(typeface) && !EmbeddedFonts.Contains(typeface))
+                    // The typeface is trimmed both for the duplicate check and when stored.
+                    if (!string.IsNullOrWhiteSpace(typeface) && !EmbeddedFonts.Contains(typeface.Trim()))
                     {
                         EmbeddedFonts.Add(typeface.Trim());
                     }
@@ -155,18 +154,19 @@ public class PptConverter : IDisposable
                 // CreateInstance 期间后台轮询进程快照，把新出现的 Office 进程
                 // 登记进 _ownedProcessIds，视为本程序拉起的进程。
                 var proberDone = new ManualResetEventSlim(false);
-                // The prober polls every 300 ms until CreateInstance returns. A process that
-                // appears and is registered later than the last poll is not recorded, so it is
-                // neither hidden nor killed.
+                // The prober polls every 300 ms until CreateInstance returns, and once more after
+                // it, so a process that appears after the previous poll is still recorded.
                 var proberTask = Task.Run(() =>
                 {
-                    while (!proberDone.Wait(300))
+                    bool done;
+                    do
                     {
+                        done = proberDone.Wait(300);
                         foreach (var pid in SnapshotOfficeProcesses())
                         {
                             if (!before.Contains(pid)) { lock (_ownedProcessIds) _ownedProcessIds.Add(pid); }
                         }
-                    }
+                    } while (!done);
                 });
                 try { return Activator.CreateInstance(type); }
                 finally { proberDone.Set(); try { proberTask.Wait(2000); } catch { /* 探针本身不致死 */ } }
@@ -283,6 +283,9 @@ public class PptConverter : IDisposable
             // A clamped maximum of 0 means no limit. Otherwise at most that many slides are
             // exported, for example a maximum of 5 on a 12-slide deck exports slides 1 to 5.
             var pagesToExport = maximum == 0 ? slideCount : Math.Min(maximum, slideCount);
+            // 导出高度按幻灯片实际宽高比计算（4:3、16:9 等），宽度仍为 Dpi * 10
+            var pageSetup = presentation.PageSetup;
+            var slideAspect = (double)pageSetup.SlideHeight / (double)pageSetup.SlideWidth;
             for (var i = 1; i <= pagesToExport; i++)
             {
                 var slide = (dynamic)presentation.Slides[i];
@@ -294,7 +297,7 @@ public class PptConverter : IDisposable
                 // 导出参数: FileName, Filter, ScaleWidth, ScaleHeight
                 slide.Export(outputPath, _options.Format.ToUpperInvariant(),
                     _options.Dpi * 10, // width in pixels
-                    _options.Dpi * 8 // height
+                    (int)Math.Round(_options.Dpi * 10 * slideAspect) // height, same aspect as the slide
                 );
 
                 // 仅在不拼图时才对单图施加水印。

@@ -127,9 +127,9 @@ public static class WatermarkImageValidator
             // Leading BOM or NUL characters are dropped so text files that start with them still
             // match the SVG checks. Any file that begins with an XML declaration counts as SVG,
             // not only SVG files.
-            string ascii = Encoding.ASCII.GetString(head).TrimStart('\uFEFF', '\0');
-            if (ascii.StartsWith("<svg", StringComparison.OrdinalIgnoreCase) ||
-                ascii.StartsWith("<?xml", StringComparison.OrdinalIgnoreCase))
+            string text = Encoding.UTF8.GetString(head).TrimStart('\uFEFF', '\0');
+            if (text.StartsWith("<svg", StringComparison.OrdinalIgnoreCase) ||
+                text.StartsWith("<?xml", StringComparison.OrdinalIgnoreCase))
                 return WatermarkImageFormat.Svg;
         }
 

@@ -86,6 +86,8 @@ namespace DocumentToImage.Services
                 // The file is read into memory first so the Bitmap holds no lock on the path; the
                 // same file is overwritten below.
                 using var watermarked = ApplyWatermarkToBitmap(source, options, context);
+                // The new bitmap has the default resolution; the file keeps the one it had.
+                watermarked.SetResolution(source.HorizontalResolution, source.VerticalResolution);
 
                 string ext = Path.GetExtension(imagePath).ToLowerInvariant();
                 var encoder = GetEncoder(ext);
@@ -444,7 +446,9 @@ namespace DocumentToImage.Services
             try
             {
                 byte[] bytes = File.ReadAllBytes(options.ImagePath);
-                using var ms = new MemoryStream(bytes);
+                // GDI+ reads from the stream for as long as the Bitmap lives, so it is left open;
+                // a MemoryStream holds no unmanaged resource and is collected with the Bitmap.
+                var ms = new MemoryStream(bytes);
                 return new Bitmap(ms);
             }
             catch (Exception ex)

@@ -69,19 +69,21 @@ namespace DocumentToImage.Services
                     var proberDone = new System.Threading.ManualResetEventSlim(false);
                     // A PID that shows up in any 300 ms poll while the activation runs is recorded
                     // as owned, so an Office process the user starts in that window is counted
-                    // too. The loop also stops once proberDone is set, so a process appearing
-                    // after the last poll is never recorded.
+                    // too. One last poll runs after proberDone is set, so a process that appears
+                    // after the previous poll, or an activation shorter than 300 ms, is recorded.
                     var prober = System.Threading.Tasks.Task.Run(() =>
                     {
-                        while (!proberDone.Wait(300))
+                        bool done;
+                        do
                         {
+                            done = proberDone.Wait(300);
                             foreach (int pid in SnapshotOfficeProcesses())
                             {
                                 if (before.Contains(pid)) continue; // 激活前已经存在，跳过
                                 lock (_ownedProcessIds)
                                     _ownedProcessIds.Add(pid);
                             }
-                        }
+                        } while (!done);
                     });
 
                     object? app;

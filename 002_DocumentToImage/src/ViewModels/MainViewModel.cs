@@ -132,9 +132,10 @@ namespace DocumentToImage.ViewModels
                 ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "DocumentToImage")
                 : cfg.OutputPath;
             // Start-with-Windows counts as on if either the registry entry or the config flag says
-            // so. The change handler is suppressed during loading, so nothing is written back
-            // here.
+            // so. The change handler is suppressed during loading, so the registry entry is
+            // written here when it is on, in case it was removed outside the app.
             StartWithWindows = ConfigService.Instance.IsStartWithWindowsEnabled() || cfg.StartWithWindows == 1;
+            if (StartWithWindows) ConfigService.Instance.SetStartWithWindows(true);
             MinimizeToTray = cfg.MinimizeToTray;
             // 直接写字段不触发 OnSelectedLanguageChanged，避免反复 SaveConfig
             _selectedLanguage = cfg.Language;
@@ -265,7 +266,7 @@ namespace DocumentToImage.ViewModels
                 {
                     St.Rows = Math.Clamp(v, 1, 50);
                     _stitchRowsText = St.Rows.ToString();
-                    HasStitchCustomInputError = false;
+                    HasStitchCustomInputError = string.IsNullOrWhiteSpace(_stitchColsText);
                 }
                 else
                 {
@@ -294,7 +295,7 @@ namespace DocumentToImage.ViewModels
                 {
                     St.Cols = Math.Clamp(v, 1, 50);
                     _stitchColsText = St.Cols.ToString();
-                    HasStitchCustomInputError = false;
+                    HasStitchCustomInputError = string.IsNullOrWhiteSpace(_stitchRowsText);
                 }
                 else
                 {
@@ -823,9 +824,10 @@ namespace DocumentToImage.ViewModels
             {
                 var path = dialog.SelectedPath;
                 var extensions = new[] { ".doc", ".docx", ".ppt", ".pptx", ".pdf" };
-                // The whole folder tree is searched. Extensions are compared in lower case, so
-                // ".PDF" also matches.
-                var files = Directory.EnumerateFiles(path, "*.*", SearchOption.AllDirectories)
+                // The whole folder tree is searched, skipping subfolders that cannot be read.
+                // Extensions are compared in lower case, so ".PDF" also matches.
+                var files = Directory.EnumerateFiles(path, "*.*",
+                        new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
                     .Where(f => extensions.Contains(Path.GetExtension(f).ToLowerInvariant()))
                     .ToArray();
 
