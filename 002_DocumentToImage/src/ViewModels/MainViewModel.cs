@@ -132,10 +132,11 @@ namespace DocumentToImage.ViewModels
                 ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "DocumentToImage")
                 : cfg.OutputPath;
             // Start-with-Windows counts as on if either the registry entry or the config flag says
-            // so. The change handler is suppressed during loading, so the registry entry is
+            // so. The change handler is suppressed during loading, so a missing registry entry is
             // written here when it is on, in case it was removed outside the app.
-            StartWithWindows = ConfigService.Instance.IsStartWithWindowsEnabled() || cfg.StartWithWindows == 1;
-            if (StartWithWindows) ConfigService.Instance.SetStartWithWindows(true);
+            var registered = ConfigService.Instance.IsStartWithWindowsEnabled();
+            StartWithWindows = registered || cfg.StartWithWindows == 1;
+            if (StartWithWindows && !registered) ConfigService.Instance.SetStartWithWindows(true);
             MinimizeToTray = cfg.MinimizeToTray;
             // 直接写字段不触发 OnSelectedLanguageChanged，避免反复 SaveConfig
             _selectedLanguage = cfg.Language;
