@@ -30,7 +30,7 @@ namespace DocumentToImage.Services
         /// <summary>
         /// 依次尝试创建Word/WPS应用实例所用的 ProgId
         /// </summary>
-        private readonly string[] _wordProgIds =
+        internal static readonly string[] _wordProgIds =
         {
             "Word.Application",
             "WPS.Application",
