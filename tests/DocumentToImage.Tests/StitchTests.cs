@@ -87,8 +87,10 @@ public class StitchTests
         Assert.True(light > 20, "page number box in the bottom-right corner");
     }
 
-    [Fact]
-    public void Watermark_goes_on_the_sheet_once()
+    [Theory]
+    [InlineData("png")]
+    [InlineData("bmp")] // a bmp sheet reads back with no resolution
+    public void Watermark_goes_on_the_sheet_once(string format)
     {
         var (dir, pages) = Pages(2);
         var plainDir = TestFiles.NewDir();
@@ -99,8 +101,8 @@ public class StitchTests
         watermark.Active.Opacity = 1;
         watermark.Active.ScalePercent = 10;
 
-        var marked = PageStitcher.Stitch(pages, new ConversionOptions { OutputPath = dir, Format = "png", Stitch = stitch, AddWatermark = true, Watermark = watermark }, "doc").Single();
-        var plain = PageStitcher.Stitch(plainPages, Options(plainDir, stitch), "doc").Single();
+        var marked = PageStitcher.Stitch(pages, new ConversionOptions { OutputPath = dir, Format = format, Stitch = stitch, AddWatermark = true, Watermark = watermark }, "doc").Single();
+        var plain = PageStitcher.Stitch(plainPages, new ConversionOptions { OutputPath = plainDir, Format = format, Stitch = stitch }, "doc").Single();
 
         // Centred on the 200×150 sheet, so it sits across the seam between the two pages.
         Assert.True(TestFiles.ChangedPixels(plain, marked, new Rectangle(80, 50, 40, 50)) > 5);

@@ -86,8 +86,9 @@ namespace DocumentToImage.Services
                 // The file is read into memory first so the Bitmap holds no lock on the path; the
                 // same file is overwritten below.
                 using var watermarked = ApplyWatermarkToBitmap(source, options, context);
-                // The new bitmap has the default resolution; the file keeps the one it had.
-                watermarked.SetResolution(source.HorizontalResolution, source.VerticalResolution);
+                // The new bitmap has the default resolution; the file keeps the one it had, if it had one.
+                if (source.HorizontalResolution > 0 && source.VerticalResolution > 0)
+                    watermarked.SetResolution(source.HorizontalResolution, source.VerticalResolution);
 
                 string ext = Path.GetExtension(imagePath).ToLowerInvariant();
                 var encoder = GetEncoder(ext);
