@@ -223,8 +223,8 @@ public partial class MainWindow : Window
         double menuHeight = MainMenu.ActualHeight;
         // Example: a 1040 work area with a 20 menu gives 1040 - 20 - 30 - 40 = 950 for MainGrid.
         // The floor of 300 keeps the grid usable on very short screens.
-        double reservedButttonHeight = 30;
-        double availableHeight = workArea.Height - menuHeight - reservedButttonHeight;
+        double reservedButtonHeight = 30;
+        double availableHeight = workArea.Height - menuHeight - reservedButtonHeight;
         double windowMargin = 40;
         // This replaces the MaxHeight set earlier, leaving 20 px of slack below the work area
         // height.

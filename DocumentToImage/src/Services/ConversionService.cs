@@ -46,7 +46,7 @@ public sealed class ConversionService : IConversionService
                     success = lang.PdfConvertedSuccess;
                     break;
                 case DocumentType.Word:
-                    if (!IsInstalled(WordConverter._wordProgIds)) return Fail(lang.ErrorNoWord);
+                    if (!IsInstalled(WordConverter.WordProgIds)) return Fail(lang.ErrorNoWord);
                     LogMessage?.Invoke(this, lang.LogConverting + fileName);
                     // 只有 Word 的 COM 导出计入超时；导出的 PDF 在本线程渲染。超时则不释放：卡住的 COM 对象只归 STA 线程。
                     var word = new WordConverter(options);
@@ -56,7 +56,7 @@ public sealed class ConversionService : IConversionService
                     success = lang.WordConvertedSuccess;
                     break;
                 case DocumentType.PowerPoint:
-                    if (!IsInstalled(PptConverter._pptProgIds)) return Fail(lang.ErrorNoPpt);
+                    if (!IsInstalled(PptConverter.PptProgIds)) return Fail(lang.ErrorNoPpt);
                     LogMessage?.Invoke(this, lang.LogConverting + fileName);
                     var (slides, fonts, restricted) = OfficeStaRunner.Run(() =>
                     {

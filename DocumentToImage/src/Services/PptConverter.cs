@@ -19,7 +19,7 @@ public class PptConverter : IDisposable
     private const int SW_HIDE = 0;
     private readonly ConversionOptions _options;
     private readonly List<string> _generatedImages = [];
-    internal static readonly string[] _pptProgIds = ["PowerPoint.Application", "WPP.Application"];
+    internal static readonly string[] PptProgIds = ["PowerPoint.Application", "WPP.Application"];
 
     // Office 进程名；CreateInstance 期间新出现的这些进程视为本程序拉起，只有它们才会被 Kill。
     private readonly string[] _pptProcessNames = ["POWERPNT", "wpp"];
@@ -144,7 +144,7 @@ public class PptConverter : IDisposable
     private object? CreatePptApp()
     {
         var before = SnapshotOfficeProcesses();
-        foreach (var progId in _pptProgIds)
+        foreach (var progId in PptProgIds)
         {
             try
             {

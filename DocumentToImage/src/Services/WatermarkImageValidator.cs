@@ -31,29 +31,29 @@ public static class WatermarkImageValidator
 
     public static WatermarkImageValidationResult Validate(string path)
     {
-        var L = LanguageService.Instance;
+        var lang = LanguageService.Instance;
         if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
-            return WatermarkImageValidationResult.Reject(L.WatermarkErrImageNotFound, WatermarkImageFormat.Unknown);
+            return WatermarkImageValidationResult.Reject(lang.WatermarkErrImageNotFound, WatermarkImageFormat.Unknown);
 
         long fileBytes;
         try { fileBytes = new FileInfo(path).Length; }
-        catch { return WatermarkImageValidationResult.Reject(L.WatermarkErrImageNotFound, WatermarkImageFormat.Unknown); }
+        catch { return WatermarkImageValidationResult.Reject(lang.WatermarkErrImageNotFound, WatermarkImageFormat.Unknown); }
 
         // A file of exactly MaxFileBytes is still accepted.
         if (fileBytes > MaxFileBytes)
             return WatermarkImageValidationResult.Reject(
-                L.WatermarkErrImageTooLarge(MaxFileBytes / (1024L * 1024L)),
+                lang.WatermarkErrImageTooLarge(MaxFileBytes / (1024L * 1024L)),
                 WatermarkImageFormat.Unknown);
 
         // The format comes from the header bytes, not the extension, so a renamed file is judged
         // by its content.
         var format = DetectFormat(path);
         if (format == WatermarkImageFormat.WebP)
-            return WatermarkImageValidationResult.Reject(L.WatermarkErrWebPUnsupported, format);
+            return WatermarkImageValidationResult.Reject(lang.WatermarkErrWebPUnsupported, format);
         if (format == WatermarkImageFormat.Svg)
-            return WatermarkImageValidationResult.Reject(L.WatermarkErrSvgUnsupported, format);
+            return WatermarkImageValidationResult.Reject(lang.WatermarkErrSvgUnsupported, format);
         if (format == WatermarkImageFormat.Unknown)
-            return WatermarkImageValidationResult.Reject(L.WatermarkErrNotImage, format);
+            return WatermarkImageValidationResult.Reject(lang.WatermarkErrNotImage, format);
 
         int width, height;
         bool hasAlpha;
@@ -72,25 +72,25 @@ public static class WatermarkImageValidator
         catch (Exception ex)
         {
             DebugLog.Write("[水印] 图片解码失败: " + ex.GetType().Name + ": " + ex.Message);
-            return WatermarkImageValidationResult.Reject(L.WatermarkErrImageDecodeFailed, format);
+            return WatermarkImageValidationResult.Reject(lang.WatermarkErrImageDecodeFailed, format);
         }
 
         // Both sides must be within range; a 2048 x 31 image is rejected as too small.
         if (width < MinDimension || height < MinDimension)
-            return WatermarkImageValidationResult.Reject(L.WatermarkErrImageTooSmall(MinDimension), format);
+            return WatermarkImageValidationResult.Reject(lang.WatermarkErrImageTooSmall(MinDimension), format);
 
         if (width > MaxDimension || height > MaxDimension)
-            return WatermarkImageValidationResult.Reject(L.WatermarkErrImageTooBig(MaxDimension), format);
+            return WatermarkImageValidationResult.Reject(lang.WatermarkErrImageTooBig(MaxDimension), format);
 
         // Only one warning is kept, in priority order: missing alpha outranks size, size outranks
         // aspect ratio, so a large opaque image reports only the alpha warning.
         string? warning = null;
         if (!hasAlpha)
-            warning = L.WatermarkWarnNoAlpha;
+            warning = lang.WatermarkWarnNoAlpha;
         else if (Math.Max(width, height) > RecommendedDimension)
-            warning = L.WatermarkWarnImageLarge(RecommendedDimension);
+            warning = lang.WatermarkWarnImageLarge(RecommendedDimension);
         else if ((double)Math.Max(width, height) / Math.Min(width, height) > 20)
-            warning = L.WatermarkWarnAspectRatio;
+            warning = lang.WatermarkWarnAspectRatio;
 
         return new WatermarkImageValidationResult
         {

@@ -57,12 +57,12 @@ public static class WatermarkPreviewService
         using var titleFont = new Font("Segoe UI", 17f, FontStyle.Bold);
         graphics.DrawString("Aa", titleFont, textBrush, 40f, 38f);
 
-        using var linePen = new SolidBrush(Color.FromArgb(212, 212, 212));
+        using var lineBrush = new SolidBrush(Color.FromArgb(212, 212, 212));
         for (int i = 0; i < 16; i++)
         {
             // Every fifth line is half length, like the end of a paragraph.
             int lineWidth = i % 5 == 4 ? 170 : 340;
-            graphics.FillRectangle(linePen, 40, 100 + i * 26, lineWidth, 8);
+            graphics.FillRectangle(lineBrush, 40, 100 + i * 26, lineWidth, 8);
         }
 
         return bitmap;

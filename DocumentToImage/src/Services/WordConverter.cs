@@ -14,7 +14,7 @@ namespace DocumentToImage.Services
     {
         private readonly ConversionOptions _options;
         /// <summary>Office 办公套件进程名，用于隔离式转换前后的快照对比。</summary>
-        private readonly string[] _wpsProcessNames = { "WINWORD", "wps", "et" };
+        private readonly string[] _officeProcessNames = { "WINWORD", "wps", "et" };
         /// <summary>本次转换拉起的进程 PID 集合；创建实例时记录，转换结束时只关闭它们，绝不碰用户自己开的实例。</summary>
         private readonly HashSet<int> _ownedProcessIds = new();
         private readonly OfficeDialogAutoResponder _dialogResponder;
@@ -30,7 +30,7 @@ namespace DocumentToImage.Services
         /// <summary>
         /// 依次尝试创建Word/WPS应用实例所用的 ProgId
         /// </summary>
-        internal static readonly string[] _wordProgIds =
+        internal static readonly string[] WordProgIds =
         {
             "Word.Application",
             "WPS.Application",
@@ -57,7 +57,7 @@ namespace DocumentToImage.Services
 
             // The ProgIds are tried in order, and a type that is missing or fails to activate
             // falls through to the next one. Null is returned only when all of them fail.
-            foreach (string progId in _wordProgIds)
+            foreach (string progId in WordProgIds)
             {
                 try
                 {
@@ -97,7 +97,7 @@ namespace DocumentToImage.Services
                     }
 
                     // Any ProgId other than the first is treated as WPS, which is why the order of
-                    // _wordProgIds matters.
+                    // WordProgIds matters.
                     _isWps = progId != "Word.Application";
                     DebugLog.Write($"[Word转换器] 使用引擎: {(_isWps ? "WPS" : "Microsoft Word")}（ProgId={progId}）");
                     return app;
@@ -118,7 +118,7 @@ namespace DocumentToImage.Services
             var ids = new HashSet<int>();
             try
             {
-                foreach (string name in _wpsProcessNames)
+                foreach (string name in _officeProcessNames)
                 {
                     foreach (System.Diagnostics.Process p in System.Diagnostics.Process.GetProcessesByName(name))
                     {
