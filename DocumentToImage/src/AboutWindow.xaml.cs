@@ -21,7 +21,7 @@ namespace DocumentToImage {
 
         public string CopyrightNo => DocumentToImage.Services.LanguageService.Instance.IsChinese ? "软著登字第 17682669 号" : "Registration No. 17682669";
 
-        public string CopyrightLine => $"© {System.DateTime.Now.Year} {"示例软件工作室（个体工商户）"}";
+        public string CopyrightLine => $"© {System.DateTime.Now.Year} 示例软件工作室（个体工商户）";
 
         public System.Windows.Visibility WebsiteVisibility => string.IsNullOrEmpty(Website) ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
 

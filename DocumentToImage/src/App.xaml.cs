@@ -109,8 +109,7 @@ namespace DocumentToImage {
         {
             try
             {
-                var iconPath = "pack://application:,,,/icon.ico";
-                var iconUri = new System.Uri(iconPath, System.UriKind.Absolute);
+                var iconUri = new System.Uri("pack://application:,,,/icon.ico", System.UriKind.Absolute);
                 var bitmap = new System.Windows.Media.Imaging.BitmapImage(iconUri);
                 window.Icon = System.Windows.Media.Imaging.BitmapFrame.Create(bitmap);
             }

@@ -394,8 +394,7 @@ public partial class MainWindow : Window
             {
                 // A limit of 0 or less allows every option. Otherwise "all pages" (0) and any
                 // count above the limit are disabled.
-                bool enabled = maxAllowed <= 0 || (pages > 0 && pages <= maxAllowed);
-                ci.IsEnabled = enabled;
+                ci.IsEnabled = maxAllowed <= 0 || (pages > 0 && pages <= maxAllowed);
             }
         }
     }

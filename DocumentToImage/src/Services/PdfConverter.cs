@@ -87,7 +87,7 @@ namespace DocumentToImage.Services
                         string fileName = $"{baseName}_page_{i + 1:D3}.{_options.Format}";
                         string filePath = GetUniqueFilePath(_options.OutputPath, fileName);
 
-                        using (Bitmap bitmap = PdfiumNative.RenderPage(pdfHandle, i, width, height))
+                        using (Bitmap? bitmap = PdfiumNative.RenderPage(pdfHandle, i, width, height))
                         {
                             if (bitmap != null)
                             {

@@ -72,7 +72,7 @@ namespace DocumentToImage.Services
 
             if (options == null || !options.Enabled)
             {
-                DebugLog.Write($"[水印] 跳过: 未启用");
+                DebugLog.Write("[水印] 跳过: 未启用");
                 return;
             }
 

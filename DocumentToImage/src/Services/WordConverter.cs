@@ -175,16 +175,15 @@ namespace DocumentToImage.Services
                 DebugLog.Write($"[Word转换器] ownsAppInstance={ownsAppInstance}（Count={_ownedProcessIds.Count}）");
 
                 // 设置为不可见模式
-                try { dynamic d0 = _wordApp; d0.Visible = false; }
+                try { ((dynamic)_wordApp).Visible = false; }
                 catch { }
 
                 // 禁用警告对话框
-                try { dynamic d1 = _wordApp; d1.DisplayAlerts = 0; /* wdAlertsNone */ }
+                try { ((dynamic)_wordApp).DisplayAlerts = 0; /* wdAlertsNone */ }
                 catch { }
 
                 // 打开Word文档（只读）- 使用反射调用COM方法
-                dynamic d = (dynamic)_wordApp;
-                dynamic documents = d.Documents;
+                dynamic documents = ((dynamic)_wordApp).Documents;
                 doc = documents.Open(
                     inputPath,
                     false,           // ConfirmConversions
@@ -205,10 +204,9 @@ namespace DocumentToImage.Services
                 );
 
                 // 另存为PDF (wdFormatPDF = 17)
-                dynamic docSave = doc;
                 // 17 is the wdFormatPDF value from the Word object model, which the comment above
                 // records.
-                docSave.SaveAs(_tempPdfPath, 17);
+                ((dynamic)doc).SaveAs(_tempPdfPath, 17);
 
                 pdfSucceeded = File.Exists(_tempPdfPath);
                 if (pdfSucceeded)
@@ -234,8 +232,7 @@ namespace DocumentToImage.Services
                 {
                     try
                     {
-                        dynamic doc2 = doc;
-                        doc2.Close(false);
+                        ((dynamic)doc).Close(false);
                     }
                     catch { }
                     // The reference is released even if Close threw, so the proxy does not keep
@@ -348,8 +345,7 @@ namespace DocumentToImage.Services
 
                 try
                 {
-                    dynamic app = (dynamic)_wordApp;
-                    app.Quit();
+                    ((dynamic)_wordApp).Quit();
                 }
                 catch (Exception exQuit)
                 {

@@ -880,8 +880,7 @@ namespace DocumentToImage.ViewModels
                 var dir = Path.GetDirectoryName(files[0]);
                 if (!string.IsNullOrEmpty(dir))
                 {
-                    var newOutput = Path.Combine(dir, "output");
-                    OutputPath = newOutput;
+                    OutputPath = Path.Combine(dir, "output");
                     SaveConfig();
                 }
             }
@@ -1059,9 +1058,9 @@ namespace DocumentToImage.ViewModels
                 Stitch = CreateStitchOptions()
             };
 
-            DebugLog.Write($"=== 转换配置 ===");
+            DebugLog.Write("=== 转换配置 ===");
             DebugLog.Write($"IsRegistered: {ConfigService.Instance.IsRegistered()}");
-            DebugLog.Write($"=================");
+            DebugLog.Write("=================");
 
                 // Takes the first MaxFilesPerBatch files again, because the list may have grown
                 // past the limit some other way. Any extra files are skipped, and the user is told
