@@ -206,10 +206,10 @@ namespace DocumentToImage
             LicenseService.Instance.MaxDevices > 0 && LicenseService.Instance.DeviceCount > 0
                 ? Visibility.Visible : Visibility.Collapsed;
 
-        // OPT-4: 不再展示自助解绑功能
+        // 不再展示自助解绑功能
         public Visibility DeactivateVisibility => Visibility.Collapsed;
 
-        // OPT-3: 已激活且为续费订阅（非永久）时提供「续费订阅」外链
+        // 已激活且为续费订阅（非永久）时提供「续费订阅」外链
         public Visibility RenewVisibility =>
             LicenseService.Instance.IsLicensed &&
             LicenseService.Instance.CurrentPayload is { IsPerpetual: false } ? Visibility.Visible : Visibility.Collapsed;
@@ -398,7 +398,7 @@ namespace DocumentToImage
                     if (payload.IsPerpetual)
                     {
                         var perpetual = Lang.RegisterPerpetual;
-                        // OPT-2: 真实确认 / 离线回退 文案含义不同 — 确认时不出现「离线」字样。
+                        // 真实确认 / 离线回退 文案含义不同 — 确认时不出现「离线」字样。
                         message = LicenseService.Instance.IsConfirmed
                             ? $"{Lang.RegisterConfirmedActivated}（{perpetual}）"
                             : $"{Lang.RegisterOfflineActivated}（{perpetual}）";
@@ -411,8 +411,7 @@ namespace DocumentToImage
                         var dateLabel = until > DateTime.MinValue
                             ? $"{Lang.RegisterExpiresAt} {until.ToLocalTime():yyyy-MM-dd}"
                             : Lang.RegisterPerpetual;
-                        var subscription = Lang.RegisterSubscriptionActivated;
-                        message = $"{subscription}（{dateLabel}）";
+                        message = $"{Lang.RegisterSubscriptionActivated}（{dateLabel}）";
                     }
 
                     if (LicenseService.Instance.LastSyncOutcome == SyncOutcome.DeviceLimit)

@@ -325,7 +325,7 @@ namespace DocumentToImage.Services
         public string PdfConversionFailed => IsChinese ? "PDF 转换失败" : "PDF conversion failed";
 
         // 拼接
-        public string StitchTrialNotice => IsChinese ? "试用版单文件最多 5 页，激活后无页数限制" : "Trial: max 5 pages per file; activation removes the limit";
+        public string StitchTrialNotice => IsChinese ? $"试用版单文件最多 {LicenseGate.TrialMaxPagesPerFile} 页，激活后无页数限制" : $"Trial: max {LicenseGate.TrialMaxPagesPerFile} pages per file; activation removes the limit";
         public string WatermarkImageTrialNotice => IsChinese ? "图片水印为付费功能，需激活后使用" : "Image watermark is a paid feature; activation required";
         public string StitchEnableLabel => IsChinese ? "多页拼接（把多页合成一张大图）" : "Multi-page stitch (combine pages into one image)";
         /// <summary>

@@ -270,7 +270,7 @@ public class PptConverter : IDisposable
             // 打开 PPT/PPTX 文件
             // PowerPoint Open 参数: FileName, ReadOnly, Untitled, WithWindow
             // msoTrue = -1, msoFalse = 0
-            presentation = presentations.Open(inputPath, msoTrue, 0, msoFalse);
+            presentation = presentations.Open(inputPath, msoTrue, msoFalse, msoFalse);
 
             // 打开后再设一次 Visible = 0
             try { _pptApp.Visible = msoFalse; } catch { /* 隐藏失败不致命 */ }
@@ -288,7 +288,7 @@ public class PptConverter : IDisposable
             var slideAspect = (double)pageSetup.SlideHeight / (double)pageSetup.SlideWidth;
             for (var i = 1; i <= pagesToExport; i++)
             {
-                var slide = (dynamic)presentation.Slides[i];
+                var slide = presentation.Slides[i];
                 // Slide numbers are padded to three digits, e.g. deck_slide_007.png, so name
                 // ordering matches slide order up to 999 slides. GetGeneratedImages relies on that
                 // ordering.
